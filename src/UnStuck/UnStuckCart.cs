@@ -4,8 +4,8 @@ using UnityEngine;
 namespace UnStuck
 {
     /// <summary>
-    /// Added to every cart by Patch; reads height, times and cooldown from Plugin._self on each
-    /// use.
+    /// Added to every cart by Patch; reads height, times, cooldown and pover from Plugin._self on
+    /// each use.
     /// </summary>
     internal class UnStuckCart : MonoBehaviour
     {
@@ -53,6 +53,7 @@ namespace UnStuck
             float angle = transform.rotation.y;
             float w = transform.rotation.w;
             transform.rotation = new Quaternion(0, angle, 0, w);
+            pover = Plugin._self.pover;
             Levitate();
             Cooldown();
         }
@@ -85,7 +86,7 @@ namespace UnStuck
             // them once levitation ends.
             rb.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
             // Force grows with the gap to the target height: height 0.8, ground 0.3 gives 0.5 × 75
-            // = 37.5 as an upward impulse. This uses the component's own pover field.
+            // = 37.5 as an upward impulse. pover is taken from the plugin's setting on each use.
             float upSpeed = Mathf.Abs(Plugin._self.height - groundDist);
             if(groundDist < Plugin._self.height)
             {
