@@ -1,5 +1,4 @@
-// Stand-in for the BepInEx plug-in loader: the plug-in attribute and base class, paths, logging and
-// a working config file of [Section] and Key = Value lines.
+// Stand-in for the BepInEx plug-in loader: plug-in base, paths, logging and a working config file.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -63,29 +62,15 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description) { }
     }
 
-    public class ConfigDefinition
-    {
-        public string Section, Key;
-    }
-
-    public abstract class ConfigEntryBase
+    public class ConfigEntryBase
     {
         public ConfigFile ConfigFile;
-        public ConfigDefinition Definition;
-        public abstract object BoxedValue { get; set; }
-
-        public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
-        public abstract void SetSerializedValue(string value);
-    }
-
-    public sealed class ConfigEntry<T> : ConfigEntryBase
-    {
-        private T value;
+        public (string Section, string Key) Definition;
+        public Type SettingType;
+        private object value;
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(T value) => this.value = value;
-
-        public T Value
+        public object BoxedValue
         {
             get => value;
             set
@@ -98,9 +83,13 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public string GetSerializedValue() => Convert.ToString(value, CultureInfo.InvariantCulture);
+        public void SetSerializedValue(string text) => BoxedValue = Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+    }
 
-        public override void SetSerializedValue(string text) => Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        public T Value { get => (T)BoxedValue; set => BoxedValue = value; }
     }
 
     public class ConfigFile
@@ -114,7 +103,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(defaultValue) { ConfigFile = this, Definition = new() { Section = section, Key = key } };
+            var entry = new ConfigEntry<T> { ConfigFile = this, Definition = (section, key), SettingType = typeof(T), BoxedValue = defaultValue };
             entries.Add(entry);
             if (Read().TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             return entry;
@@ -127,7 +116,7 @@ namespace BepInEx.Configuration
         {
             Dictionary<(string, string), string> values = Read();
             foreach (ConfigEntryBase entry in entries)
-                if (values.TryGetValue((entry.Definition.Section, entry.Definition.Key), out string text)) entry.SetSerializedValue(text);
+                if (values.TryGetValue(entry.Definition, out string text)) entry.SetSerializedValue(text);
             ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
@@ -139,10 +128,9 @@ namespace BepInEx.Configuration
             string section = "";
             foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
-                string text = line.Trim();
-                int equals = text.IndexOf('=');
-                if (text.StartsWith("[") && text.EndsWith("]")) section = text.Substring(1, text.Length - 2);
-                else if (equals > 0) values[(section, text.Substring(0, equals).Trim())] = text.Substring(equals + 1).Trim();
+                string[] pair = line.Split(new[] { '=' }, 2);
+                if (line.StartsWith("[")) section = line.Trim('[', ']', ' ');
+                else if (pair.Length == 2) values[(section, pair[0].Trim())] = pair[1].Trim();
             }
             return values;
         }

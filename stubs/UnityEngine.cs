@@ -1,9 +1,7 @@
-// Stand-in for the Unity engine: the members UnStuck and its start call, and Time.Step, which steps
-// the engine by a given time.
+// Stand-in for the Unity engine, with Time.Step, which steps it by a given time.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -13,7 +11,7 @@ namespace UnityEngine
     {
         public static implicit operator bool(Object o) => (object)o != null;
 
-        internal static void Call(object target, string method) =>
+        internal static object Call(object target, string method) =>
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(target, null);
     }
 
@@ -45,8 +43,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        public void StartCoroutine(string methodName) =>
-            Time.Resume((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
+        public void StartCoroutine(string methodName) => Time.Resume((IEnumerator)Call(this, methodName));
     }
 
     public class WaitForSeconds
@@ -108,7 +105,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public record struct Quaternion(float x, float y, float z, float w)
@@ -118,8 +114,6 @@ namespace UnityEngine
             float length = (float)Math.Sqrt(x * x + y * y + z * z + w * w);
             this = new Quaternion(x / length, y / length, z / length, w / length);
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3}, {3:F3})", x, y, z, w);
     }
 
     public class Rigidbody : Component
