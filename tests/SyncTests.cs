@@ -25,7 +25,7 @@ public class SyncTests
         try
         {
             // The server listens once its cart run starts; the edit below waits out its own reload.
-            for (string output = ""; !output.Contains("Reloading") || !output.Contains("Cart");) output += server.StandardOutput.ReadLine();
+            for (string output = ""; !output.Contains("Reloading") || !output.Contains("Cart");) output += server.StandardOutput.ReadLine() ?? throw new EndOfStreamException();
             var reloaded = Stopwatch.StartNew();
             ZNet.StartClient("localhost", 2456);
             Host.Step(() => !Plugin.configSync.IsSourceOfTruth);
