@@ -67,7 +67,7 @@ namespace BepInEx.Configuration
         public ConfigFile ConfigFile;
         public (string Section, string Key) Definition;
         public Type SettingType;
-        private object value;
+        internal object value;
         public event EventHandler SettingChanged;
 
         public object BoxedValue
@@ -103,7 +103,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T> { ConfigFile = this, Definition = (section, key), SettingType = typeof(T), BoxedValue = defaultValue };
+            var entry = new ConfigEntry<T> { ConfigFile = this, Definition = (section, key), SettingType = typeof(T), value = defaultValue };
             entries.Add(entry);
             if (Read().TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             return entry;

@@ -31,10 +31,10 @@ public static class Host
         for (var clock = Stopwatch.StartNew(); !until() && clock.ElapsedMilliseconds < 6000; Thread.Sleep(1)) Time.Step(0.02f);
     }
 
-    // One write in place, so the watcher does not see the file truncated first.
+    // One write in place, shared: the watcher sees no truncation and the plugin may read at once.
     public static void Edit(string path, string text)
     {
-        using FileStream file = File.OpenWrite(path);
+        using FileStream file = File.Open(path, FileMode.Open, FileAccess.Write, FileShare.Read);
         file.Write(System.Text.Encoding.UTF8.GetBytes(text));
     }
 }
@@ -61,6 +61,8 @@ public class PluginTests
     [Fact]
     public void AnEditReachesTheFields()
     {
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         string file = File.ReadAllText(Host.ConfigFile);
         int pover = Plugin._self.pover;
         // An edit within 5 s of the last reload is dropped, so it may take two.

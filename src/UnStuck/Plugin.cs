@@ -27,6 +27,7 @@ namespace UnStuck
         private ConfigEntry<float> heightConfig;
         private ConfigEntry<int> poverConfig;
         private DateTime LastConfigChange;
+        private FileSystemWatcher watcher;
 
         //Make all configs sync with other hosts, if x host changed some config all other will forced to use this config
         public static readonly ConfigSync configSync = new ConfigSync(ModName)
@@ -95,7 +96,7 @@ namespace UnStuck
 
         public void SetupWatcherOnConfigFile()
         {
-            FileSystemWatcher watcher = new FileSystemWatcher(Paths.ConfigPath, ConfigFileName);
+            watcher = new FileSystemWatcher(Paths.ConfigPath, ConfigFileName);
             watcher.Changed += ConfigChanged;
             watcher.IncludeSubdirectories = true;
             // Events run through the BepInEx main-thread synchronizer, so Config.Reload does not
