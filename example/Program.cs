@@ -8,7 +8,7 @@ string mode = args.Length > 0 ? args[0] : "";
 new GameObject().AddComponent<Plugin>();
 if (mode == "server") ZNet.StartServer(2456);
 if (mode == "client") ZNet.StartClient("localhost", 2456);
-while (mode == "client" && Plugin.configSync.IsSourceOfTruth) Time.Step(0.02f);
+for (; mode == "client" && Plugin.configSync.IsSourceOfTruth; Thread.Sleep(20)) Time.Step(0.02f);
 Player player = Player.m_localPlayer = new GameObject().AddComponent<Player>();
 var cart = new GameObject();
 cart.transform.rotation = new Quaternion(0.6f, 0.3f, 0.2f, 0.7f);
