@@ -65,13 +65,13 @@ public class PluginTests
         GC.WaitForPendingFinalizers();
         string file = File.ReadAllText(Host.ConfigFile);
         int pover = Plugin._self.pover;
-        // An edit within 5 s of the last reload is dropped, so it may take two.
-        for (int attempt = 0; attempt < 2 && Plugin._self.pover == pover; attempt++)
+        // Each edit comes within 5 s of the last reload.
+        foreach (int next in new[] { pover + 1, pover + 2 })
         {
-            Host.Edit(Host.ConfigFile, file.Replace($"pover = {pover}", $"pover = {pover + 1}"));
-            Host.Step(() => Plugin._self.pover != pover);
+            Host.Edit(Host.ConfigFile, file.Replace($"pover = {pover}", $"pover = {next}"));
+            Host.Step(() => Plugin._self.pover == next);
+            Assert.Equal(next, Plugin._self.pover);
         }
-        Assert.Equal(pover + 1, Plugin._self.pover);
     }
 
     [Fact]

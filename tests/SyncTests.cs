@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ServerSync;
 using UnStuck;
 using Xunit;
@@ -24,16 +23,14 @@ public class SyncTests
         int pover = Plugin._self.pover;
         try
         {
-            // The server listens once its cart run starts; the edit below waits out its own reload.
+            // The server listens once its cart run starts.
             for (string output = ""; !output.Contains("Reloading") || !output.Contains("Cart");) output += server.StandardOutput.ReadLine() ?? throw new EndOfStreamException();
-            var reloaded = Stopwatch.StartNew();
             ZNet.StartClient("localhost", 2456);
             Host.Step(() => !Plugin.configSync.IsSourceOfTruth);
             Assert.Equal((1.5f, 150), (Plugin._self.height, Plugin._self.pover));
             height.AssignLocalValue(1.1f);
             Assert.Equal((1.5f, 1.1f), (height.Value, (float)height.LocalBaseValue));
 
-            Thread.Sleep(Math.Max(0, 5500 - (int)reloaded.ElapsedMilliseconds));
             Host.Edit(config, File.ReadAllText(config).Replace("pover = 150", "pover = 151"));
             Host.Step(() => Plugin._self.pover == 151);
             Assert.Equal(151, Plugin._self.pover);

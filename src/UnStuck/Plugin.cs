@@ -27,6 +27,7 @@ namespace UnStuck
         private ConfigEntry<float> heightConfig;
         private ConfigEntry<int> poverConfig;
         private DateTime LastConfigChange;
+        private bool reloadPending;
         private FileSystemWatcher watcher;
 
         //Make all configs sync with other hosts, if x host changed some config all other will forced to use this config
@@ -108,10 +109,12 @@ namespace UnStuck
         private void ConfigChanged(object sender, FileSystemEventArgs e)
         {
 
-            // Calls within 5 seconds of the last reload are dropped, so a burst of change events
+            // Calls within 5 seconds of the last reload wait in Update, so a burst of change events
             // reloads once. LastConfigChange starts at DateTime.MinValue, so the first call always
             // passes.
+            reloadPending = true;
             if ((DateTime.Now - LastConfigChange).TotalSeconds <= 5) return;
+            reloadPending = false;
             LastConfigChange = DateTime.Now;
 
             try
@@ -124,6 +127,11 @@ namespace UnStuck
                 // Errors are logged rather than thrown, so a bad file does not break the caller.
                 DebugError("Can't reload Config");
             }
+        }
+
+        private void Update()
+        {
+            if (reloadPending) ConfigChanged(null, null);
         }
 
         private void UpdateConfiguration()
