@@ -7,7 +7,7 @@ using ServerSync;
 
 namespace UnStuck
 {
-    [BepInPlugin("com.Galvelix.UnStuck", ModName, ModVersion)]
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     public class Plugin : BaseUnityPlugin
     {
         internal const string ModName = "Galvelix-UnStuck";
