@@ -82,8 +82,8 @@ namespace UnStuck
             {
                 groundDist = hit.distance;
             }
-            // X and Z rotation are frozen while hovering so the cart stays upright; line 232 frees
-            // them once levitation ends.
+            // X and Z rotation are frozen while hovering so the cart stays upright; the !levitation
+            // branch above frees them once levitation ends.
             rb.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
             // Force grows with the gap to the target height: height 0.8, ground 0.3 gives 0.5 × 75
             // = 37.5 as an upward impulse. pover is taken from the plugin's setting on each use.
