@@ -45,8 +45,7 @@ namespace ServerSync
         {
             // With no held-back value the entry itself is set; otherwise only the held-back copy
             // changes and the synced value stays in effect.
-            bool sync = LocalBaseValue == null;
-            if (sync)
+            if (LocalBaseValue == null)
             {
                 Value = value;
             }
