@@ -50,16 +50,16 @@ namespace UnStuck
             transform.position = new Vector3(transform.position.x, transform.position.y + Plugin._self.height, transform.position.z);
             transform.rotation.Normalize();
             // Keeps only the y and w parts, dropping pitch and roll while the heading stays.
-            float angle = transform.rotation.y;
+            float y = transform.rotation.y;
             float w = transform.rotation.w;
-            transform.rotation = new Quaternion(0, angle, 0, w);
+            transform.rotation = new Quaternion(0, y, 0, w);
             pover = Plugin._self.pover;
             Levitate();
             Cooldown();
         }
         internal void FixedUpdate()
         {
-            Vector3 force = Vector3.zero;
+            Vector3 velocity = Vector3.zero;
             if(!rb)
             {
                 return;
@@ -70,9 +70,9 @@ namespace UnStuck
                 rb.constraints = RigidbodyConstraints.None;  
                 return;
             }
-            if (force == Vector3.zero) 
+            if (velocity == Vector3.zero) 
             { 
-                force = rb.velocity;
+                velocity = rb.velocity;
             }
             Vector3 raycastBase = new Vector3(transform.position.x, transform.position.y + 0.2f, transform.position.z);
             RaycastHit hit;
@@ -87,19 +87,19 @@ namespace UnStuck
             rb.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
             // Force grows with the gap to the target height: height 0.8, ground 0.3 gives 0.5 × 75
             // = 37.5 as an upward impulse. pover is taken from the plugin's setting on each use.
-            float upSpeed = Mathf.Abs(Plugin._self.height - groundDist);
+            float gap = Mathf.Abs(Plugin._self.height - groundDist);
             if(groundDist < Plugin._self.height)
             {
-                rb.AddForce(Vector3.up * pover * upSpeed, ForceMode.Impulse);
+                rb.AddForce(Vector3.up * pover * gap, ForceMode.Impulse);
             }
             if (groundDist > Plugin._self.height - 0.2f)
             {
-                rb.AddForce(-Vector3.up * pover * upSpeed, ForceMode.Impulse);
+                rb.AddForce(-Vector3.up * pover * gap, ForceMode.Impulse);
             }
             else
             {
-                rb.velocity = force;   
-                force = Vector3.zero;
+                rb.velocity = velocity;   
+                velocity = Vector3.zero;
             }       
         }
         private void Levitate()
